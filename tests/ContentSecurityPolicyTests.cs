@@ -73,6 +73,7 @@ namespace Solroren.ContentSecurityPolicy.Tests
         [Theory]
         [InlineData(@"{ ""ContentSecurityPolicy"": { ""Enabled"": false } }")]
         [InlineData("{ }")]
+        [InlineData(@"{ ""ContentSecurityPolicy"": { ""Enabled"": true } }")]
         [InlineData(@"{ ""ContentSecurityPolicy"": { ""Enabled"": true, ""Public"": { ""Restrict"": { ""Policies"": [ ] } } } }")]
         public async Task Middleware_SendsNoHeaderAndPassesOn_WhenNothingApplies(string json)
         {

@@ -24,7 +24,7 @@ namespace Solroren.ContentSecurityPolicy.AppSettings
     public class Restrict
     {
         /// <summary>
-        /// Null when the config omits it; the middleware calls Any on it without a check.
+        /// Null when the config omits it; the middleware then sends no header.
         /// </summary>
         public IEnumerable<Models.SecurityPolicy> Policies { get; set; }
     }

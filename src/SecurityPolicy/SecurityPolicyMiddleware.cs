@@ -41,20 +41,19 @@ namespace Solroren.ContentSecurityPolicy.SecurityPolicy
             // Public rules are the default; paths under /umbraco or /install switch to the
             // backoffice rules. StartsWithSegments matches whole segments, so "/umbracoX" stays
             // public.
-            var policies = settings.Public.Restrict.Policies;
+            var policies = settings.Public?.Restrict?.Policies;
 
             if (context.Request.Path.StartsWithSegments(new PathString("/umbraco")))
             {
-                policies = settings.Backoffice.Restrict.Policies;
+                policies = settings.Backoffice?.Restrict?.Policies;
             }
             else if (context.Request.Path.StartsWithSegments(new PathString("/install")))
             {
-                policies = settings.Backoffice.Restrict.Policies;
+                policies = settings.Backoffice?.Restrict?.Policies;
             }
 
-            // Policies, Public, Backoffice and Restrict must all be set when enabled; a null at
-            // any level throws here rather than skipping.
-            if (!policies.Any())
+            // A missing section, Restrict or Policies list sends no header, like an empty list.
+            if (policies == null || !policies.Any())
             {
                 await _next.Invoke(context);
                 return;
