@@ -105,13 +105,14 @@ namespace Solroren.ContentSecurityPolicy.Tests
         }
 
         [Fact]
-        public void Builder_LeavesOutWildcardAndRebuildsAfterAChange()
+        public void Builder_WritesWildcardAndRebuildsAfterAChange()
         {
-            var builder = new SecurityPolicyBuilder().SetWildcard("img-src", true).SetSelf("font-src", true);
-            Assert.Equal("font-src 'self';", builder.Build());
+            var builder = new SecurityPolicyBuilder().SetWildcard("default-src", true).SetWildcard("img-src", true)
+                .SetSelf("font-src", true);
+            Assert.Equal("img-src *;font-src 'self';", builder.Build());
 
             builder.SetUnsafeEval("font-src", true);
-            Assert.Equal("font-src 'self' 'unsafe-eval';", builder.Build());
+            Assert.Equal("img-src *;font-src 'self' 'unsafe-eval';", builder.Build());
         }
     }
 }

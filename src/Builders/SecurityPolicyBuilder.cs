@@ -98,12 +98,12 @@ namespace Solroren.ContentSecurityPolicy.Builders
         private string BuildPolicy(Models.SecurityPolicy policy)
         {
             var settings = new List<string>();
-            // A wildcard policy emits nothing at all, so the directive is absent and the browser
-            // falls back to its default rules, not to "*".
+            // A wildcard default-src is left out, which allows everything; any other directive
+            // is written as "*", as leaving it out would fall back to default-src.
             if (policy.AllowWildcard)
             {
                 // if we allow everything for this directive
-                return string.Empty;
+                return policy.Directive == "default-src" ? string.Empty : $"{policy.Directive} *;";
             }
 
             if (policy.AllowSelf)
