@@ -62,11 +62,12 @@ namespace Solroren.ContentSecurityPolicy.Tests
             var builder = new SecurityPolicyBuilder(nonce: "abc")
                 .AddSource("script-src", "https://js.example.com")
                 .SetStrictDynamic("script-src", true)
+                .SetUnsafeHashedAttributes("script-src", true)
                 .SetSelf("img-src", false)
                 .SetBlob("img-src", true)
                 .SetHttpsOnly("img-src", true);
 
-            Assert.Equal("script-src 'self' https://js.example.com 'nonce-abc' 'strict-dynamic';img-src 'nonce-abc' blob: https:;",
+            Assert.Equal("script-src 'self' https://js.example.com 'nonce-abc' 'strict-dynamic' 'unsafe-hashed-attributes';img-src 'nonce-abc' blob: https:;",
                 builder.Build());
         }
 

@@ -168,7 +168,7 @@ namespace Solroren.ContentSecurityPolicy.Builders
 
             if (policy.AllowUnsafeHashedAttributes)
             {
-                settings.Add("unsafe-hashed-attributes");
+                settings.Add("'unsafe-hashed-attributes'");
             }
 
             // With no sources this yields "directive ;", a directive that allows nothing.

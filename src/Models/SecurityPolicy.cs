@@ -21,7 +21,7 @@ namespace Solroren.ContentSecurityPolicy.Models
         public bool AllowFileSystem { get; set; }
         public bool AllowMediaStream { get; set; }
         /// <summary>
-        /// Written without quotes, unlike the other keywords.
+        /// Adds the quoted 'unsafe-hashed-attributes' keyword, like the other keywords.
         /// </summary>
         public bool AllowUnsafeHashedAttributes { get; set; } 
     }
