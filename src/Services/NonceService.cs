@@ -29,7 +29,7 @@ namespace Solroren.ContentSecurityPolicy.Services
         private string GetRandomSalt(int size)
         {
             // 32 random bytes become a 44-character Base64 string.
-            var cryptoProvider = new RNGCryptoServiceProvider();
+            using var cryptoProvider = new RNGCryptoServiceProvider();
             var array = new byte[size];
             cryptoProvider.GetBytes(array);
             return Convert.ToBase64String(array);
