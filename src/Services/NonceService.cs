@@ -41,18 +41,15 @@ namespace Solroren.ContentSecurityPolicy.Services
         /// </summary>
         private string GenerateSha256(string value)
         {
-            using (SHA256 hash = new SHA256Managed())
+            var bytes = Encoding.UTF8.GetBytes(value);
+            var builder = new StringBuilder();
+
+            foreach (var b in bytes)
             {
-                var bytes = Encoding.UTF8.GetBytes(value);
-                var builder = new StringBuilder();
-
-                foreach (var b in bytes)
-                {
-                    builder.Append(b.ToString("x2"));
-                }
-
-                return builder.ToString();
+                builder.Append(b.ToString("x2"));
             }
+
+            return builder.ToString();
         }
     }
 }
