@@ -18,7 +18,7 @@ namespace Solroren.ContentSecurityPolicy.Services
         {
             // Request cache returns the same value for every call within one request, so headers
             // and page markup share one nonce; each new request gets a fresh one.
-            return (string) _appCaches.RequestCache.Get("cspNonce", () => GenerateSha256(GetRandomSalt(32)));
+            return (string) _appCaches.RequestCache.Get("cspNonce", () => ToHex(GetRandomSalt(32)));
         }
 
         /// <summary>
@@ -36,10 +36,10 @@ namespace Solroren.ContentSecurityPolicy.Services
         }
 
         /// <summary>
-        /// No hash is computed here: the string is UTF-8 encoded and written as hex, two characters
-        /// per byte, so 44 Base64 characters give an 88-character nonce.
+        /// Writes the string's UTF-8 bytes as hex, two characters per byte, so 44 Base64 characters
+        /// give an 88-character nonce.
         /// </summary>
-        private string GenerateSha256(string value)
+        private string ToHex(string value)
         {
             var bytes = Encoding.UTF8.GetBytes(value);
             var builder = new StringBuilder();
